@@ -239,11 +239,13 @@ namespace NeonCord
         private Process browser;
         private bool exiting;
         private SplashForm splash;
+        private readonly SynchronizationContext ui;
 
         public LauncherContext(string url)
         {
             this.url = url;
             ContextMenuStrip menu = new ContextMenuStrip();
+            ui = SynchronizationContext.Current;
             menu.Items.Add(new ToolStripMenuItem("NeonCord'u Aç", null, delegate { Launch(); }));
             menu.Items.Add(new ToolStripMenuItem("Yeniden Başlat", null, delegate { Restart(); }));
             menu.Items.Add(new ToolStripSeparator());
@@ -278,7 +280,7 @@ namespace NeonCord
             if (browser != null)
             {
                 browser.EnableRaisingEvents = true;
-                browser.Exited += delegate { OnBrowserExited(); };
+                browser.Exited += delegate(object sender, EventArgs e) { ui.Post(delegate { OnBrowserExited(sender); }, null); };
             }
         }
 
@@ -289,9 +291,10 @@ namespace NeonCord
             catch { splash = null; }
         }
 
-        private void OnBrowserExited()
+        private void OnBrowserExited(object exited)
         {
-            if (exiting) return;
+            // Launcher'ın kendi kapattığı pencerenin (Yeniden Başlat, Aç, Çıkış) geç gelen çıkışı sayılmaz.
+            if (exiting || exited != browser) return;
             if (Program.ReadAutoRestart())
             {
                 System.Threading.ThreadPool.QueueUserWorkItem(delegate
@@ -305,7 +308,7 @@ namespace NeonCord
                             if (browser != null)
                             {
                                 browser.EnableRaisingEvents = true;
-                                browser.Exited += delegate { OnBrowserExited(); };
+                                browser.Exited += delegate(object sender, EventArgs e) { ui.Post(delegate { OnBrowserExited(sender); }, null); };
                             }
                         }
                         catch { }

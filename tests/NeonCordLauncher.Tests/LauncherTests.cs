@@ -224,5 +224,37 @@ namespace NeonCord.Tests
             Assert.False(Wait(2000, closed));
             Assert.True(Wait(3000, closed));
         }
+
+        [Theory]
+        [InlineData("Yeniden Başlat")]
+        [InlineData("NeonCord'u Aç")]
+        public void RestartAndOpenLeaveOneNewWindow(string text)
+        {
+            WriteIni(true, Stub);
+            Start(Url);
+            int first = Alive().Single();
+            ui.Click(text);
+            Thread.Sleep(3000);
+            Assert.NotEqual(first, Alive().Single());
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ClosedWindowReopensWithAutoRestartElseABalloonSaysHow(bool autoRestart)
+        {
+            WriteIni(autoRestart, Stub);
+            Start(Url);
+            Process.GetProcessById(Alive().Single()).Kill();
+            Assert.True(Wait(1000, () => Alive().Count == 0));
+            Func<bool> balloon = () => ui.Ask(() => Application.OpenForms.Cast<Form>().Any(form => form.Text.StartsWith("Pencere kapandı") && !form.InvokeRequired));
+            Assert.Equal(!autoRestart, Wait(3000, balloon));
+            Assert.Equal(autoRestart, Wait(3000, () => Alive().Count == 1));
+            if (!autoRestart)
+            {
+                ui.Click("NeonCord'u Aç");
+                Assert.True(Wait(5000, () => Alive().Count == 1));
+            }
+        }
     }
 }
