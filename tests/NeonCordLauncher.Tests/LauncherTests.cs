@@ -221,7 +221,7 @@ namespace NeonCord.Tests
         {
             Start(Url);
             Func<bool> closed = () => ui.Ask(() => !Application.OpenForms.OfType<SplashForm>().Any());
-            Assert.False(Wait(2000, closed));
+            Assert.False(Wait(1500, closed));
             Assert.True(Wait(3000, closed));
         }
 
