@@ -34,7 +34,10 @@ namespace NeonCord.Tests
         public void Dispose()
         {
             if (ui != null && !ui.Ended) ui.Exit();
-            foreach (int pid in Alive()) Process.GetProcessById(pid).Kill();
+            foreach (int pid in Alive())
+            {
+                try { Process.GetProcessById(pid).Kill(); } catch { }
+            }
             File.Delete(log);
         }
 
