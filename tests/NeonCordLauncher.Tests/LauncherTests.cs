@@ -166,8 +166,7 @@ namespace NeonCord.Tests
         [Fact]
         public void SecondStartOnlyOpensTheBrowser()
         {
-            bool createdNew;
-            using (Mutex held = new Mutex(true, "NeonCordLauncher.SingleInstance", out createdNew))
+            using (Mutex held = new Mutex(true, "NeonCordLauncher.SingleInstance"))
             {
                 Thread second = new Thread(() => typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "--url=second.example.org" } }));
                 second.IsBackground = true;
