@@ -64,7 +64,7 @@ namespace NeonCord
             string iniPath = Path.Combine(BaseDirectory, "NeonCordLauncher.ini");
             if (!File.Exists(iniPath))
             {
-                try { File.WriteAllText(iniPath, "[NeonCord]\r\n; Yayındaki NeonCord adresinizi buraya yazın.\r\nUrl=https://chat-app.example\r\nAutoRestart=false\r\nBrowser=\r\n", new System.Text.UTF8Encoding(false)); }
+                try { File.WriteAllText(iniPath, "[NeonCord]\r\n; Yayındaki NeonCord adresinizi buraya yazın.\r\nUrl=" + DefaultUrl + "\r\nAutoRestart=false\r\nBrowser=\r\n", new System.Text.UTF8Encoding(false)); }
                 catch { }
             }
 
