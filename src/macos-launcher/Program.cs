@@ -297,7 +297,7 @@ namespace NeonCord
             if (exiting || exited != browser) return;
             if (Program.ReadAutoRestart())
             {
-                System.Threading.ThreadPool.QueueUserWorkItem(delegate
+                ThreadPool.QueueUserWorkItem(delegate
                 {
                     Thread.Sleep(1500);
                     if (!exiting)
